@@ -276,10 +276,10 @@ namespace PiscisSensorHost {
                 };
             }
 
-            int port;
-            Assert(StoreBridge.ValidArguments(new[] { "--store-bridge", "PiscisInspector.Sensors.v1.123.0123456789abcdef0123456789abcdef", "123" }, out port) && port == 123);
-            Assert(!StoreBridge.ValidArguments(new[] { "--store-bridge", "arbitrary", "123" }, out port));
-            Assert(!StoreBridge.ValidArguments(new[] { "--store-bridge", "PiscisInspector.Sensors.v1.123.0123456789abcdef0123456789abcdef", "124" }, out port));
+            int callerPid;
+            Assert(StoreBridge.ValidArguments(new[] { "--store-bridge", "PiscisInspector.Sensors.v1.123.0123456789abcdef0123456789abcdef", "123" }, out callerPid) && callerPid == 123);
+            Assert(!StoreBridge.ValidArguments(new[] { "--store-bridge", "arbitrary", "123" }, out callerPid));
+            Assert(!StoreBridge.ValidArguments(new[] { "--store-bridge", "PiscisInspector.Sensors.v1.123.0123456789abcdef0123456789abcdef", "124" }, out callerPid));
 
             var preferred = StoreBridge.Frame(new DiagnosticEnvelope(new SensorSample(new[] {
                 Reading("CPU", "Motherboard", 90),
