@@ -26,7 +26,7 @@ namespace PiscisSensorHost
             // The pipe must be served by the named caller process; otherwise the host exits with
             // code 3.
             pipe.Connect(15000);uint server;if(!GetNamedPipeServerProcessId(pipe.SafePipeHandle,out server) || server!=(uint)callerPid || caller.HasExited)return 3;
-            using(var session=new HostProtocol(delegate{return new SensorSession(true);},PawnIoPreflight.Check))
+            using(var protocol=new HostProtocol(delegate{return new SensorSession(true);},PawnIoPreflight.Check))
             {
                 var serializer=new JavaScriptSerializer();
                 // The watchdog runs apart from the request loop, so a read or sample that blocks
@@ -37,7 +37,7 @@ namespace PiscisSensorHost
                 var request=ReadRequest(pipe,()=>!caller.HasExited && session_time.Elapsed<TimeSpan.FromHours(8));if(request==null || request=="quit")return 0;if(request!="sample")return 4;var started=session_time.ElapsedMilliseconds;Interlocked.Exchange(ref sample_started,started);
                 var running_status=RunningDriverStatus();
                 DiagnosticEnvelope diagnostic;
-                if(running_status=="available"){object response;session.TryRespond("sample-diagnostics",out response);diagnostic=(DiagnosticEnvelope)response;}
+                if(running_status=="available"){object response;protocol.TryRespond("sample-diagnostics",out response);diagnostic=(DiagnosticEnvelope)response;}
                 else diagnostic=new DiagnosticEnvelope(new SensorSample(Array.Empty<SensorReading>(),running_status),running_status);
                 // The sequence is bumped before use, so the first frame carries 1.
                 var frame=Frame(diagnostic,++sequence,DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
