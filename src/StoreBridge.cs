@@ -34,7 +34,7 @@ namespace PiscisSensorHost
                 var session_time=Stopwatch.StartNew();var sample_started=-1L;using(var watchdog=new Timer(_=>{try{if(ShouldStop(caller.HasExited,session_time.ElapsedMilliseconds,Interlocked.Read(ref sample_started)))Process.GetCurrentProcess().Kill();}catch{Process.GetCurrentProcess().Kill();}},null,1000,1000)){ulong sequence=0;while(!caller.HasExited && session_time.Elapsed<TimeSpan.FromHours(8)){
                 // A null request means the pipe closed, timed out or sent bad bytes; only "sample"
                 // and "quit" are accepted.
-                var request=ReadRequest(pipe,()=>!caller.HasExited && session_time.Elapsed<TimeSpan.FromHours(8));if(request==null || request=="quit")return 0;if(request!="sample")return 4;var started=session_time.ElapsedMilliseconds;Interlocked.Exchange(ref sample_started,started);
+                var request=ReadRequest(pipe,()=>!caller.HasExited && session_time.Elapsed<TimeSpan.FromHours(8));if(request==null || request=="quit")return 0;if(request!="sample")return 4;Interlocked.Exchange(ref sample_started,session_time.ElapsedMilliseconds);
                 var running_status=RunningDriverStatus();
                 DiagnosticEnvelope diagnostic;
                 if(running_status=="available"){object response;protocol.TryRespond("sample-diagnostics",out response);diagnostic=(DiagnosticEnvelope)response;}
