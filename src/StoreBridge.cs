@@ -37,7 +37,7 @@ namespace PiscisSensorHost
                 var request=ReadRequest(pipe,()=>!caller.HasExited && session_time.Elapsed<TimeSpan.FromHours(8));if(request==null || request=="quit")return 0;if(request!="sample")return 4;Interlocked.Exchange(ref sample_started,session_time.ElapsedMilliseconds);
                 var running_status=RunningDriverStatus();
                 DiagnosticEnvelope diagnostic;
-                if(running_status=="available"){object response;protocol.TryRespond("sample-diagnostics",out response);diagnostic=(DiagnosticEnvelope)response;}
+                if(running_status==DiagnosticCodes.Available){object response;protocol.TryRespond("sample-diagnostics",out response);diagnostic=(DiagnosticEnvelope)response;}
                 else diagnostic=new DiagnosticEnvelope(new SensorSample(Array.Empty<SensorReading>(),running_status),running_status);
                 // The sequence is bumped before use, so the first frame carries 1.
                 var frame=Frame(diagnostic,++sequence,DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
@@ -55,8 +55,8 @@ namespace PiscisSensorHost
         }catch{return 1;}}
         static string RunningDriverStatus()
         {
-            var availability=PawnIoPreflight.Check();if(availability!="available")return availability;
-            try{using(var controller=new ServiceController("PawnIO")){return controller.Status==ServiceControllerStatus.Running?"available":"unavailable";}}
+            var availability=PawnIoPreflight.Check();if(availability!=DiagnosticCodes.Available)return availability;
+            try{using(var controller=new ServiceController("PawnIO")){return controller.Status==ServiceControllerStatus.Running?DiagnosticCodes.Available:DiagnosticCodes.Unavailable;}}
             catch(Exception exception){return DiagnosticCodes.ForException(exception);}
         }
         /// <summary>
@@ -79,7 +79,7 @@ namespace PiscisSensorHost
             var selected=package.Count>0?package:die.Count>0?die:coreMax.Count>0?coreMax:cores.Count>0?cores:average;
             // With no usable reading an "available" or "partial" status becomes "unavailable";
             // other statuses pass through.
-            return new StoreSensorFrame{Sequence=sequence,SampledAtUtcMs=sampledAt,Status=selected.Count>0?sample.Status:(sample.Status=="available"||sample.Status=="partial"?"unavailable":sample.Status),PawnIoStatus=sample.PawnIoStatus,CpuCelsius=selected.Count>0?(double?)selected.Max(row=>row.Value):null,Metric=selected.Count==0?null:package.Count>0?"cpu_package":die.Count>0?"cpu_die":coreMax.Count>0||cores.Count>0?"cpu_core_max":"cpu_core_average"};
+            return new StoreSensorFrame{Sequence=sequence,SampledAtUtcMs=sampledAt,Status=selected.Count>0?sample.Status:(sample.Status==DiagnosticCodes.Available||sample.Status==DiagnosticCodes.Partial?DiagnosticCodes.Unavailable:sample.Status),PawnIoStatus=sample.PawnIoStatus,CpuCelsius=selected.Count>0?(double?)selected.Max(row=>row.Value):null,Metric=selected.Count==0?null:package.Count>0?"cpu_package":die.Count>0?"cpu_die":coreMax.Count>0||cores.Count>0?"cpu_core_max":"cpu_core_average"};
         }
     }
     internal sealed class StoreSensorFrame
